@@ -7,9 +7,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Data;
 using System.Data.OracleClient;
-using Labs.Wpf;
 using ReflectionStudio.Components.UserControls;
-using ReflectionStudio.Components.Wpf.Editors;
 using ReflectionStudio.Core;
 using ReflectionStudio.Core.Events;
 using ReflectionStudio.Core.Database;
@@ -36,6 +34,7 @@ namespace WPFExcelReport
         private ExcelX.ExcelLib.ExcelAgent m_exAgent;
         DataTable tableUI;
         private string LASTINVDATE;
+        private DatePicker dateChooser;
         public ISSUEGREIGE()
         {
             InitializeComponent();

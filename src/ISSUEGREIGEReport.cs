@@ -8,7 +8,6 @@ using System.Windows.Threading;
 using System.Windows.Controls;
 using System.Data;
 using System.Data.OracleClient;
-using Labs.Controls;
 using ReflectionStudio.Core.Events;
 using ReflectionStudio.Core.Database;
 
