@@ -112,8 +112,7 @@ namespace WPFExcelReport
             exAgent.Company = strCompany;
             exAgent.strExcelFile = strExcelFile;
 
-            // Month and day are not zero-padded, so month 3 and day 5 append "35" to the year.
-            string newDate = DateTime.Now.Year.ToString() + DateTime.Now.Month.ToString() + DateTime.Now.Day.ToString();
+            string newDate = DateTime.Now.Year.ToString() + DateTime.Now.Month.ToString("00") + DateTime.Now.Day.ToString("00");
             sCompany = String.Concat("Planning\\", "后整理\\发坯计划报表", newDate, ".xls");
             // Short time with the colons removed, e.g. "14:05" gives "1405"; the format follows
             // the current culture.

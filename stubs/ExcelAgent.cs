@@ -1,7 +1,7 @@
 // Stand-in for ExcelX.ExcelLib.ExcelAgent, the host's driver of Excel, and for the Excel application it
 // drives (Microsoft.Office.Interop.Excel): Excel can't be had here, so the agent does the work on .xls
 // files with NPOI. The code's Windows paths (C:\...) are mapped onto the folder that the environment
-// variable EXCEL_DRIVE_C names, by default the folder of this assembly. There is no printer here either:
+// variable EXCEL_DRIVE_C names, by default the program's base directory. There is no printer here either:
 // PrintOut writes what would be printed, one text line a row, to a .prn file beside the workbook.
 // Called members only.
 using System;
