@@ -62,12 +62,12 @@ namespace System.Data.OracleClient
         {
             sqlite = new SqliteConnection(connectionString);
             sqlite.Open();
-            sqlite.CreateFunction("NVL", (object value, object other) => value is DBNull ? other : value);
-            sqlite.CreateFunction("TRUNC", (object value, long places) => value is DBNull ? value
+            sqlite.CreateFunction("NVL", (object value, object other) => value == null ? other : value);
+            sqlite.CreateFunction("TRUNC", (object value, long places) => value == null ? value
                 : (double)(Math.Truncate(Convert.ToDecimal(value) * Scale(places)) / Scale(places)));
-            sqlite.CreateFunction("TO_NUMBER", (object text) => text is DBNull ? text
+            sqlite.CreateFunction("TO_NUMBER", (object text) => text == null ? text
                 : Convert.ToDouble(text, CultureInfo.InvariantCulture));
-            sqlite.CreateFunction("CONCAT_TEXT", (object value) => value is DBNull ? ""
+            sqlite.CreateFunction("CONCAT_TEXT", (object value) => value == null ? ""
                 : value is double || value is long ? Convert.ToDecimal(value).ToString("G29", CultureInfo.InvariantCulture)
                 : value);
         }

@@ -144,6 +144,8 @@ namespace WPFExcelReport.Tests
             Assert.Equal("31", row["BATCHNO"]);
             Assert.Equal("", row["WORDERNO"]);
             Assert.Equal("新缸;", row["REMARK"]);
+            Assert.Equal("", Text(row, "CHECKEDMTR"));
+            Assert.Equal("1", Text(row, "TOTALQTY"));
         }
 
         [Fact]
