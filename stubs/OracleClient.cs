@@ -67,9 +67,7 @@ namespace System.Data.OracleClient
                 : (double)(Math.Truncate(Convert.ToDecimal(value) * Scale(places)) / Scale(places)));
             sqlite.CreateFunction("TO_NUMBER", (object text) => text == null ? text
                 : Convert.ToDouble(text, CultureInfo.InvariantCulture));
-            sqlite.CreateFunction("CONCAT_TEXT", (object value) => value == null ? ""
-                : value is double || value is long ? Convert.ToDecimal(value).ToString("G29", CultureInfo.InvariantCulture)
-                : value);
+            sqlite.CreateFunction("CONCAT_TEXT", (object value) => value == null ? "" : Text(value));
         }
 
         public OracleCommand CreateCommand()
@@ -78,7 +76,9 @@ namespace System.Data.OracleClient
         }
 
         /// <summary>
-        /// Runs the command and returns its rows; Oracle's numbers come back as decimal, the rest as text.
+        /// Runs the command and returns its rows. SQLite gives no column a type of its own, so every column
+        /// comes back as text, numbers written as Oracle writes them: the types then hang on no row, and
+        /// the results of two queries merge into one table.
         /// </summary>
         internal DataTable Run(OracleCommand command)
         {
@@ -91,28 +91,25 @@ namespace System.Data.OracleClient
                 }
                 using (SqliteDataReader reader = sqliteCommand.ExecuteReader())
                 {
-                    List<object[]> rows = new List<object[]>();
-                    while (reader.Read())
-                    {
-                        object[] values = new object[reader.FieldCount];
-                        reader.GetValues(values);
-                        rows.Add(values);
-                    }
-                    DataTable table = new DataTable("Table") { Locale = CultureInfo.InvariantCulture };
+                    DataTable table = new DataTable("Table");
                     for (int i = 0; i < reader.FieldCount; i++)
                     {
-                        List<object> values = rows.Select(row => row[i]).Where(value => !(value is DBNull)).ToList();
-                        bool number = values.Count > 0 && values.All(value => value is long || value is double);
-                        table.Columns.Add(reader.GetName(i), number ? typeof(decimal) : typeof(string));
+                        table.Columns.Add(reader.GetName(i), typeof(string));
                     }
-                    foreach (object[] values in rows)
+                    while (reader.Read())
                     {
-                        table.Rows.Add(values);
+                        table.Rows.Add(Enumerable.Range(0, reader.FieldCount)
+                            .Select(i => reader.IsDBNull(i) ? DBNull.Value : Text(reader.GetValue(i))).ToArray());
                     }
                     table.AcceptChanges();
                     return table;
                 }
             }
+        }
+
+        private static object Text(object value)
+        {
+            return value is double || value is long ? Convert.ToDecimal(value).ToString("G29", CultureInfo.InvariantCulture) : value;
         }
 
         private static decimal Scale(long places)

@@ -74,7 +74,10 @@ namespace WPFExcelReport.Tests
             }
         }
 
-        public static DataTable Query(OracleConnection connection, string from, string to)
+        /// <summary>
+        /// Queries as the screen does, into setUI, a new one by default.
+        /// </summary>
+        public static DataTable Query(OracleConnection connection, string from, string to, INTEXDataSet setUI = null)
         {
             ISSUEGREIGEData data = new ISSUEGREIGEData();
             data.OracleDB = connection;
@@ -85,7 +88,8 @@ namespace WPFExcelReport.Tests
             DataRow dwUI = tableUI.NewRow();
             dwUI["WBSRTDATE"] = from;
             dwUI["WBENTDATE"] = to;
-            INTEXDataSet setUI = new INTEXDataSet();
+            setUI = setUI ?? new INTEXDataSet();
+            setUI.Clear();
             setUI.Merge(data.BuildWBBST(dwUI));
             return setUI.ISSUEGREIGE;
         }
@@ -146,6 +150,19 @@ namespace WPFExcelReport.Tests
             Assert.Equal("新缸;", row["REMARK"]);
             Assert.Equal("", Text(row, "CHECKEDMTR"));
             Assert.Equal("1", Text(row, "TOTALQTY"));
+        }
+
+        [Fact]
+        public void SecondQueryAfterOneWithoutFinishedRowsFillsTheGrid()
+        {
+            OracleConnection connection = Database(Batch("61", "20261201").Concat(Batch("62", "20261202", finished: true)));
+            INTEXDataSet setUI = new INTEXDataSet();
+            Query(connection, "20261201", "20261201", setUI);
+
+            DataTable table = Query(connection, "20261202", "20261202", setUI);
+
+            Assert.Equal(new[] { "62" }, Lots(table));
+            Assert.Equal("1", Text(table.Rows[0], "FINISHQTY"));
         }
 
         [Fact]
