@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
+using HarmonyLib;
 using NPOI.HSSF.UserModel;
 using NPOI.SS.UserModel;
 using ReflectionStudio.Core;
@@ -75,6 +76,31 @@ namespace WPFExcelReport.Tests
             Assert.Equal(Values(table.Rows[1], report.columns.Cast<object>()), Cells(sheet.GetRow(3)));
             Assert.False(((Microsoft.Office.Interop.Excel._Application)report.exAgent._app).Visible);
             Assert.Empty(Directory.GetFiles(Planning, "*.prn", SearchOption.AllDirectories));
+        }
+
+        [Fact]
+        public void ReportDateHasTwoDigitsForTheMonthAndTheDay()
+        {
+            Harmony harmony = new Harmony(nameof(ReportDateHasTwoDigitsForTheMonthAndTheDay));
+            harmony.Patch(AccessTools.PropertyGetter(typeof(DateTime), nameof(DateTime.Now)), new HarmonyMethod(typeof(ReportTests), nameof(January11)));
+            string file;
+            try
+            {
+                file = Write("JustExcel").Item3;
+            }
+            finally
+            {
+                harmony.UnpatchAll(harmony.Id);
+            }
+
+            // Unpadded, 2027-01-11 and 2027-11-01 both gave 2027111.
+            Assert.StartsWith("发坯计划报表20270111", Path.GetFileName(file));
+        }
+
+        private static bool January11(ref DateTime __result)
+        {
+            __result = new DateTime(2027, 1, 11, 10, 0, 0);
+            return false;
         }
 
         [Fact]
